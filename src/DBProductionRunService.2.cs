@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 
 using Shared.Common.Entities;
 using Shared.Common.Enums;
-using Shared.Common.Extensions;
 using Shared.Common.Filters;
 using Shared.Common.Interfaces;
 using Shared.Common.Models;
@@ -37,9 +36,9 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 		Lot productionLot)
 	{
 		var rawEggReplenishments = replenishments.Where(r => r.Product.ProductType.Code == "rawegg").ToList();
-		// Starts as the number of raw egg replenishments; accumulator supplies add to it below. If
-		// there are no replenishments and no matching supplies, nothing is allocated, so no
-		// division by zero happens.
+		// Starts as the number of raw egg replenishments; matching accumulator supplies are added
+		// below, before anything is allocated. If there are no replenishments and no matching
+		// supplies, nothing is allocated, so no division by zero happens.
 		int rawEggDiv = rawEggReplenishments.Count;
 
 		// Only zones sharing at least one lane with this product take part; supplies are matched
@@ -53,6 +52,11 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 
 		var zoneIds = zones
 			.Select(z => z.Id);
+
+		// Each active accumulator supply feeding one of these zones counts as one more raw egg
+		// source next to the stock replenishments, so every source gets the same share.
+		rawEggDiv += (productionRunModel.ProductionRunSupplies ?? new ObservableCollection<ProductionRunSupplyModel>()).Count(s =>
+			s.ProductionRunSupplyStatus.Code == "active" && s.InfeedTypeCode == InfeedTypeCode.Accumulator && s.ZoneIds.Intersect(zoneIds).Any());
 
 		var eggSizes = productionLot.Product.ProductEggSizeMappings.Select(x => x.EggSize);
 
@@ -89,9 +93,6 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 					}
 
 					var hatcheryLotType = await _lotTypeService.FindByIdAsync(LotType.RawEggId) ?? throw new Exception("Hatchery Lot Type not found.");
-					// Each accumulator supply counts as one more raw egg source next to the stock
-					// replenishments, so the quantity is split across both kinds of source.
-					rawEggDiv += 1;
 
 					var product = products.First();
 					// A new hatchery lot with today's lay date is built on every call, but the
@@ -158,9 +159,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 
 						// The per-allocation share is componentQuantity / rawEggDiv / number of
 						// egg sizes; e.g. 360 eggs, one stock replenishment plus one accumulator
-						// supply (rawEggDiv 2) and 3 sizes gives 60 per allocation. rawEggDiv
-						// grows inside this loop, so supplies handled earlier get a larger share
-						// than later ones.
+						// supply (rawEggDiv 2) and 3 sizes gives 60 per allocation.
 						allocationModel.Quantity += componentQuantity / rawEggDiv / eggSizes.Count();
 
 						documentLine.RecalculateQuantity();
@@ -229,8 +228,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 					documentLine.DocumentLineAllocations.Add(allocationModel);
 				}
 
-				// Same split as for accumulator supplies, using the final rawEggDiv because all
-				// supplies have been counted by now.
+				// Same split as for accumulator supplies.
 				allocationModel.Quantity += componentQuantity / rawEggDiv / eggSizes.Count();
 
 				documentLine.RecalculateQuantity();
@@ -407,9 +405,9 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 
 		var finishedProductAllocation = await GetOrCreateFinishedProductAllocation(
 			document: document,
-			line: finishedProductLine,
+			finishedProductLine: finishedProductLine,
 			product: productionRunProduct.Product,
-			productBom: productionRunProduct.BOM,
+			bom: productionRunProduct.BOM,
 			productPackaging: productionRunProduct.ProductPackaging,
 			productionBatch: productionBatch,
 			productionLocation: productionLocation);

@@ -342,7 +342,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                     var productionBatchDocument = await GetProductionBatchDocumentAsync(currentProductionBatch);
                     await RecalculateConsumables(productionRunModel, currentProductionBatch, productionBatchDocument);
                     var documentStatuses = await _documentStatusService.GetAllAsync();
-                    productionBatchDocument.DocumentStatus = documentStatuses.First(ds => ds.Code == (int)EntityStatusCode.Completed);
+                    productionBatchDocument.DocumentStatus = documentStatuses.First(ds => ds.Code == "completed");
                     await _documentService.SaveDocumentAsync(productionBatchDocument.GetEntity());
 
                     // When the egg production system changes, the old batch's products are set
@@ -352,7 +352,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                     {
                         foreach (var item in currentProductionBatch.ProductionRunProducts)
                         {
-                            item.ProductionState = productionStates.First(s => s.Code == (int)ProductionStateCode.Active);
+                            item.ProductionState = productionStates.First(s => s.Code == "active");
                         }
                     }
                     else
@@ -375,7 +375,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                 else
                 {
                     productionRunSupplies = productionRunModel.SuppliesInScope(scopeGroups)
-                         .Where(p => p.ProductionRunSupplyStatus.Code == (int)ProductionRunSupplyStatusCode.Received)
+                         .Where(p => p.ProductionRunSupplyStatus.Code == "received")
                          .ToList();
                 }
 
@@ -409,7 +409,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                     productionRunModel.ProductionRunSupplies.Remove(productionRunSupplyToDelete);
                 }
 
-                productionRunModelProductionRunSupply.ProductionRunSupplyStatus = productionRunSupplyStatuses.First(p => p.Code == (int)ProductionRunSupplyStatusCode.Active);
+                productionRunModelProductionRunSupply.ProductionRunSupplyStatus = productionRunSupplyStatuses.First(p => p.Code == "active");
 
                 // The activated supply is linked to the batch only once, even when the batch is
                 // reused.

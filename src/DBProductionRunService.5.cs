@@ -317,7 +317,7 @@ namespace Shared.DB.Services {
     ) {
       // Raw-egg inputs are tracked only for accumulating infeed; any other infeed type adds no
       // input allocation.
-      if (productionRunSupply.InfeedTypeCode != InfeedTypeCode.Accumulate) {
+      if (productionRunSupply.InfeedTypeCode != InfeedTypeCode.Accumulator) {
         return;
       }
 

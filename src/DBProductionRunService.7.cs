@@ -1,16 +1,13 @@
 using Shared.Common.Entities;
 using Microsoft.EntityFrameworkCore;
 using Shared.Common.Models;
-using Shared.DB.Models;
 using Shared.Common.Exceptions;
 using Shared.Common.Filters;
 using Shared.Common.Interfaces;
 using Shared.Common.Services;
-using Shared.Common.Services.Environment;
 using Shared.Common.Util;
 using Shared.Common.ValueObjects;
 using System.Threading.Tasks;
-using Shared.Common.Common;
 
 namespace Shared.DB.Services;
 
@@ -32,9 +29,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                        throw new ProductionRunNotFoundException("ProductionRun not found.");
             
                 var productionRun = new ProductionRunModel(entity);
-                // First throws InvalidOperationException when no active product has the GTIN, so
-                // the null-coalescing branch is never reached.
-                var productionRunProduct = productionRun.ActiveProductionRunProducts.First(prp => prp.ProductPackaging?.GTIN == gtin) ??
+                var productionRunProduct = productionRun.ActiveProductionRunProducts.FirstOrDefault(prp => prp.ProductPackaging?.GTIN == gtin) ??
                                            throw new ProductionRunProductNotFoundException();
                 var productionRunProductBatch = productionRunProduct.CurrentProductionRunProductBatch;
                 var productionBatch = productionRunProductBatch?.ProductionBatch;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Shared.Common.Entities;
 using Shared.Common.Exceptions;
-using Shared.Common.Helpers;
 using Shared.Common.Interfaces;
 using Shared.Common.Models;
 using Shared.Common.Util;

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Shared.Common.Entities;
 using Shared.Common.Enums;
 using Shared.Common.Exceptions;
-using Shared.Common.Extensions;
 using Shared.Common.Filters;
 using Shared.Common.Interfaces;
 using Shared.Common.Models;
@@ -14,10 +13,6 @@ using Shared.Common.Validators;
 using Shared.DB.Interfaces;
 using Shared.DB.Helper;
 using Shared.Common.Util;
-using ProductionRunStatusCodes = Shared.Common.Constants.ProductionRunStatusCodes;
-using ProductionBatchStatusCodes = Shared.Common.Constants.ProductionBatchStatusCodes;
-using ProductionRunSupplyStatusCodes = Shared.Common.Constants.ProductionRunSupplyStatusCodes;
-using StockMovementID = Shared.Common.Constants.StockMovementID;
 
 namespace Shared.DB.Services;
 
@@ -89,10 +84,6 @@ public partial class DBProductionRunService(
     private readonly TerminalHelperService _terminalHelperService = terminalHelperService;
     private readonly Shared.Common.Interfaces.ITradeLotService _tradeLotService = tradeLotService;
     private readonly IUOMService _uomService = uomService;
-    // Static, so one gate is shared by every instance of this service in the process: saves from
-    // different scopes or requests queue behind each other. It only serializes within a single
-    // process.
-    private static readonly SemaphoreSlim _saveGate = new(1, 1);
 
     private readonly ProductionRunValidator _productionRunValidator = new();
     private readonly TradeLotCodeAlgorithmRegistry _tradeLotCodeAlgorithmRegistry = new();

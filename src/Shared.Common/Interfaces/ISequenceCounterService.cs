@@ -1,0 +1,6 @@
+namespace Shared.Common.Interfaces;
+
+public interface ISequenceCounterService
+{
+    Task<long> AllocateNextLotNumberAsync(DateTime date);
+}

@@ -1,0 +1,3 @@
+namespace Shared.Common.Validators;
+
+public record ProductionRunValidationResult(bool IsValid, string? Reason = null);
