@@ -128,12 +128,12 @@ public sealed class Plant : IAsyncDisposable
     }
 
     // Stock received into a location on a handling unit of its own.
-    private void Receive(AppDbContext db, Product product, Location location, decimal quantity, Lot? lot = null)
+    private Guid Receive(AppDbContext db, Product product, Location location, decimal quantity, Lot? lot = null)
     {
-        HandlingUnit handlingUnit = new() { Id = Guid.NewGuid(), Code = $"HU-{product.Code}-{location.Code}" };
+        HandlingUnit handlingUnit = new() { Id = Guid.NewGuid(), Code = $"HU-{product.Code}-{location.Code}-{lot?.Code}" };
         if (location == Warehouse)
         {
-            HandlingUnits[product.Id!.Value] = handlingUnit.Id!.Value;
+            HandlingUnits.TryAdd(product.Id!.Value, handlingUnit.Id!.Value);
         }
 
         db.AddRange(handlingUnit, new StockMovement
@@ -141,6 +141,23 @@ public sealed class Plant : IAsyncDisposable
             Id = Guid.NewGuid(), Date = DateTime.Now.AddDays(-2), Direction = StockMovementDirection.in_, LocationId = location.Id,
             ProductId = product.Id, LotId = lot?.Id, HandlingUnitId = handlingUnit.Id, Quantity = quantity
         });
+        return handlingUnit.Id!.Value;
+    }
+
+    /// <summary>A raw egg lot of a producer received into the warehouse.</summary>
+    public async Task<StockLevelReference> ReceiveRawEggLotAsync(string producerCode, DateTime layDate, decimal quantity, DateTime? bestBeforeDate = null)
+    {
+        AppDbContext db = Get<AppDbContext>();
+        Lot lot = new()
+        {
+            Id = Guid.NewGuid(), Code = $"{producerCode}-{layDate:yyyyMMdd}", ProductId = RawEgg.Id, LotTypeId = LotType.RawEggId,
+            EggProducerCode = producerCode, EggProductionSystemId = Cage.Id, LayDate = layDate, BestBeforeDate = bestBeforeDate
+        };
+        db.Add(lot);
+        Guid handlingUnitId = Receive(db, RawEgg, Warehouse, quantity, lot);
+        await db.SaveChangesAsync();
+        db.ChangeTracker.Clear();
+        return new StockLevelReference { ProductId = RawEgg.Id!.Value, LotId = lot.Id, HandlingUnitId = handlingUnitId, LocationId = Warehouse.Id!.Value };
     }
 
     public async Task<T> CodedAsync<T>(string code) where T : BaseEntity
@@ -219,7 +236,7 @@ public sealed class Plant : IAsyncDisposable
         {
             foreach (Product product in new[] { RawEgg, Carton, BoxMaterial, Ink })
             {
-                await Runs.AddReplenishmentAsync(runId, WarehouseStock(product), product == RawEgg ? 10 : 5);
+                await Runs.AddReplenishmentAsync(runId, WarehouseStock(product), product == Carton ? 100 : product == BoxMaterial ? 20 : 5);
             }
         }
 
