@@ -236,7 +236,7 @@ public sealed class Plant : IAsyncDisposable
         {
             foreach (Product product in new[] { RawEgg, Carton, BoxMaterial, Ink })
             {
-                await Runs.AddReplenishmentAsync(runId, WarehouseStock(product), product == Carton ? 100 : product == BoxMaterial ? 20 : 5);
+                await Runs.AddReplenishmentAsync(runId, WarehouseStock(product), product == RawEgg ? 10 : product == Carton ? 100 : product == BoxMaterial ? 20 : 5);
             }
         }
 
