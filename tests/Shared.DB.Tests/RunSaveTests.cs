@@ -31,10 +31,12 @@ public class RunSaveTests
         Assert.Equal([plant.ZoneA], run.ProductionRunSupplies!.Single().ZoneIds);
 
         run.ProductionRunProducts!.Clear();
+        run.ProductionBatches!.Single().TradeLotCode = "T2";
         await plant.Runs.SaveAsync(run);
 
         run = await plant.LoadAsync(runId);
         Assert.Empty(run.ProductionRunProducts!);
+        Assert.Equal("T2", run.ProductionBatches!.Single().TradeLotCode);
         Assert.Single(run.ProductionRunSupplies!);
         Assert.Null(await plant.Get<Shared.DB.Interfaces.IProductionRunBoxRepository>().FindByAsync(x => x.BoxCode, "AB000000001"));
     }

@@ -76,7 +76,6 @@ public class AppDbContext : DbContext
             .HasIndex(x => new { x.LotTypeId, x.ProductId, x.PackingCenterLocationId, x.ProductionDate })
             .IsUnique();
         modelBuilder.Entity<SequenceCounter>().HasIndex(x => x.Date).IsUnique();
-        modelBuilder.Entity<ProductionRunBox>().HasIndex(x => x.BoxCode);
 
         Seed(modelBuilder);
     }

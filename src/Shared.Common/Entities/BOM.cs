@@ -6,7 +6,6 @@ namespace Shared.Common.Entities;
 public class BOM : BaseEntity
 {
     public Guid? ProductId { get; set; }
-    public string? Name { get; set; }
     public int FreshEggQuantity { get; set; }
     public List<BOMLine> Lines { get; set; } = new();
 }

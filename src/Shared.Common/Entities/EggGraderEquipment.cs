@@ -3,7 +3,6 @@ namespace Shared.Common.Entities;
 public class EggGraderEquipment : BaseEntity
 {
     public Guid? EggGraderId { get; set; }
-    public string? Name { get; set; }
     public int EggGraderTrack { get; set; }
     public List<EggGraderEquipmentConsumable> EggGraderEquipmentConsumables { get; set; } = new();
 }

@@ -7,7 +7,6 @@ namespace Shared.Common.Entities;
 public class EggGraderZone : BaseEntity
 {
     public Guid? EggGraderId { get; set; }
-    public string? Name { get; set; }
     public int Partition { get; set; }
     public List<int> Lanes { get; set; } = new();
 }

@@ -9,7 +9,6 @@ namespace Shared.Common.Entities;
 public class StockMovement : BaseEntity
 {
     public Guid? DocumentId { get; set; }
-    public Guid? DocumentLineAllocationId { get; set; }
     public DateTime Date { get; set; }
     public StockMovementDirection Direction { get; set; }
     public Guid? LocationId { get; set; }

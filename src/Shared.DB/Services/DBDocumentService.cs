@@ -131,7 +131,6 @@ public class DBDocumentService : DBBaseEntityService<Document>, IDocumentService
         return new StockMovement
         {
             DocumentId = document.Id,
-            DocumentLineAllocationId = allocation.Id,
             Date = document.Date,
             Direction = direction,
             LocationId = locationId,
