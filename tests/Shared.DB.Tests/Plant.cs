@@ -38,11 +38,9 @@ public sealed class Plant : IAsyncDisposable
     public Location PackingCenter { get; } = new() { Id = Guid.NewGuid(), Code = "CE" };
     public Location Track { get; } = new() { Id = Guid.NewGuid(), Code = "T1", IsVirtual = true, EggGraderTrackNum = 1 };
     public EggProductionSystem Cage { get; } = new() { Id = Guid.NewGuid(), Code = "3" };
-    public EggProductionSystem FreeRange { get; } = new() { Id = Guid.NewGuid(), Code = "1" };
     public EggProducerSite Producer1 { get; } = new() { Id = Guid.NewGuid(), Code = "PT001" };
     public EggProducerSite Producer2 { get; } = new() { Id = Guid.NewGuid(), Code = "PT002" };
     public Product RawEgg { get; private set; } = null!;
-    public Product FreeRangeRawEgg { get; private set; } = null!;
     public Product Finished { get; private set; } = null!;
     public Product Carton { get; private set; } = null!;
     public Product BoxMaterial { get; private set; } = null!;
@@ -84,7 +82,6 @@ public sealed class Plant : IAsyncDisposable
             EggProductionSystemId = eps?.Id, EggGradeId = gradeId, EggDefectId = defectId
         };
         RawEgg = Make("OVO-3", ProductType.RawEggId, tray.Id!.Value, Cage, EggGrade.AId);
-        FreeRangeRawEgg = Make("OVO-1", ProductType.RawEggId, tray.Id!.Value, FreeRange, EggGrade.AId);
         Carton = Make("CARTAO6", ProductType.PackingMaterialId, UOM.BaseUnitId);
         BoxMaterial = Make("CAIXA", ProductType.PackingMaterialId, UOM.BaseUnitId);
         Ink = Make("TINTA", consumableType.Id!.Value, UOM.BaseUnitId);
@@ -113,7 +110,7 @@ public sealed class Plant : IAsyncDisposable
         };
 
         db.AddRange(tray, pack, box, finishedType, consumableType, sizeM, Series, Warehouse, Origin, Destination, PackingCenter, Track,
-            Cage, FreeRange, Producer1, Producer2, RawEgg, FreeRangeRawEgg, Carton, BoxMaterial, Ink, Finished, Packaging, Bom, dirty, cracked,
+            Cage, Producer1, Producer2, RawEgg, Carton, BoxMaterial, Ink, Finished, Packaging, Bom, dirty, cracked,
             EggGrader, RawEggLot);
         if (withTerminal)
         {
