@@ -38,6 +38,7 @@ public sealed class Plant : IAsyncDisposable
     public Location PackingCenter { get; } = new() { Id = Guid.NewGuid(), Code = "CE" };
     public Location Track { get; } = new() { Id = Guid.NewGuid(), Code = "T1", IsVirtual = true, EggGraderTrackNum = 1 };
     public EggProductionSystem Cage { get; } = new() { Id = Guid.NewGuid(), Code = "3" };
+    public EggProductionSystem FreeRange { get; } = new() { Id = Guid.NewGuid(), Code = "1" };
     public EggProducerSite Producer1 { get; } = new() { Id = Guid.NewGuid(), Code = "PT001" };
     public EggProducerSite Producer2 { get; } = new() { Id = Guid.NewGuid(), Code = "PT002" };
     public Product RawEgg { get; private set; } = null!;
@@ -91,6 +92,7 @@ public sealed class Plant : IAsyncDisposable
         Packaging.ProductPackagingLines.Add(new ProductPackagingLine { Id = Guid.NewGuid(), ProductId = BoxMaterial.Id, Quantity = 1 });
         Bom = new BOM { Id = Guid.NewGuid(), ProductId = Finished.Id, FreshEggQuantity = 6 };
         Bom.Lines.Add(new BOMLine { Id = Guid.NewGuid(), ProductId = Carton.Id, ProductQuantity = 1 });
+        Product freeRangeEgg = Make("OVO-1", ProductType.RawEggId, tray.Id!.Value, FreeRange, EggGrade.AId);
         Product dirty = Make("OVO-3-SUJO", ProductType.RawEggId, tray.Id!.Value, Cage, null, EggDefect.DirtyId);
         Product cracked = Make("OVO-3-FISSURADO", ProductType.RawEggId, tray.Id!.Value, Cage, null, EggDefect.CrackedId);
         dirty.ProductEggSizeMappings.Add(new ProductEggSizeMapping { Id = Guid.NewGuid(), EggSizeId = sizeM.Id });
@@ -110,7 +112,7 @@ public sealed class Plant : IAsyncDisposable
         };
 
         db.AddRange(tray, pack, box, finishedType, consumableType, sizeM, Series, Warehouse, Origin, Destination, PackingCenter, Track,
-            Cage, Producer1, Producer2, RawEgg, Carton, BoxMaterial, Ink, Finished, Packaging, Bom, dirty, cracked,
+            Cage, FreeRange, freeRangeEgg, Producer1, Producer2, RawEgg, Carton, BoxMaterial, Ink, Finished, Packaging, Bom, dirty, cracked,
             EggGrader, RawEggLot);
         if (withTerminal)
         {
@@ -221,13 +223,21 @@ public sealed class Plant : IAsyncDisposable
         return levels.Sum(x => x.Quantity);
     }
 
-    /// <summary>A run with an active stock-fed supply, its batch and an active product (lanes 1-2).</summary>
-    public async Task<(Guid RunId, Guid BatchId, Guid ProductId)> ActiveRunAsync(bool replenish = true)
+    /// <summary>
+    /// A run with an active stock-fed supply, its batch and an active product (lanes 1-2); the
+    /// queued supplies are added after the activation.
+    /// </summary>
+    public async Task<(Guid RunId, Guid BatchId, Guid ProductId)> ActiveRunAsync(bool replenish = true, params ProductionRunSupply[] queued)
     {
         Guid runId = await CreateRunAsync();
         await Runs.AddSupplyAsync(runId, await NewSupplyAsync());
         Guid supplyId = (await LoadAsync(runId)).ProductionRunSupplies!.Single().Id!.Value;
         await Runs.ActivateSupplyAsync(runId, supplyId);
+        foreach (ProductionRunSupply supply in queued)
+        {
+            await Runs.AddSupplyAsync(runId, supply);
+        }
+
         await Runs.AddProductAsync(runId, await NewProductAsync());
         if (replenish)
         {

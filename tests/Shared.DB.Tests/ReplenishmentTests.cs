@@ -2,6 +2,7 @@ using Shared.Common.Entities;
 using Shared.Common.Interfaces;
 using Shared.Common.Models;
 using Shared.Common.Services;
+using Shared.Common.Util;
 using Shared.Common.ValueObjects;
 
 namespace Shared.DB.Tests;
@@ -24,6 +25,25 @@ public class ReplenishmentTests
         Assert.Equal(12, await plant.StockAsync(plant.RawEgg, plant.Warehouse));
         Assert.Equal("O produtor não pode ser diferente do definido para esta produção", wrongProducer.Message);
         Assert.Equal("A data de postura não pode ser anterior à data de postura definida para esta produção", wrongLayDate.Message);
+    }
+
+    [Fact]
+    public async Task RawEggs_ComeFromTheActiveSupplyOnlyWhileOtherFarmsAndSystemsAreQueued()
+    {
+        await using Plant plant = await Plant.CreateAsync();
+        var (runId, batchId, productId) = await plant.ActiveRunAsync(true,
+            await plant.NewSupplyAsync(producer: plant.Producer2),
+            await plant.NewSupplyAsync(producer: plant.Producer2, system: plant.FreeRange, zoneId: plant.ZoneB));
+        await plant.Runs.StartProductAsync(runId, productId);
+        string batchCode = (await plant.LoadAsync(runId)).ProductionBatches!.Single().BatchCode;
+
+        await plant.Runs.ConfirmBoxAsync(plant.EggGrader.Id!.Value, batchCode, Plant.Gtin, "AB000000001");
+
+        Document document = (await plant.Get<IDocumentService>().FindByProductionBatchIdAsync(batchId, DocumentUtil.DocumentLPIncludes))!;
+        DocumentLine eggs = document.DocumentLines!.Single(x => x.ProductId == plant.RawEgg.Id);
+        Assert.Equal(60, eggs.Quantity);
+        Assert.Equal(plant.RawEggLot.Id, eggs.DocumentLineAllocations!.Single().LotId);
+        Assert.Equal(3, (await plant.LoadAsync(runId)).ProductionRunSupplies!.Count);
     }
 
     [Fact]

@@ -10,9 +10,9 @@ namespace Shared.Common.Services;
 
 /// <summary>
 /// Works out what a run needs at its origin location: the packing materials of its active
-/// products (BOM and packaging), the raw eggs of its stock-fed supplies and, while a product is
-/// active, the grader's consumables. Stock at the origin that nothing needs is listed too, as not
-/// required.
+/// products (BOM and packaging), the raw eggs of its active stock-fed supplies and, while a product
+/// is active, the grader's consumables. Stock at the origin that nothing needs is listed too, as
+/// not required. For one run product, only what that product uses is listed.
 /// </summary>
 public class ProductionReplenishmentService(IInventoryService inventoryService, IProductService productService)
 {
@@ -68,7 +68,7 @@ public class ProductionReplenishmentService(IInventoryService inventoryService, 
         List<ProductionReplenishmentModel> replenishments = new();
         List<ProductionReplenishmentModel> shortages = new();
 
-        ProductionReplenishmentModel Require(Product product, bool neededByTarget, bool allowInsufficient)
+        ProductionReplenishmentModel Require(Product product, bool allowInsufficient)
         {
             ProductionReplenishmentModel? replenishment = replenishments.FirstOrDefault(x => x.Product.Id == product.Id);
             if (replenishment is null)
@@ -77,7 +77,7 @@ public class ProductionReplenishmentService(IInventoryService inventoryService, 
                 replenishments.Add(replenishment);
             }
 
-            if (neededByTarget && !allowInsufficient && replenishment.Lines.Count == 0 && !shortages.Contains(replenishment))
+            if (productionRunProductId is not null && !allowInsufficient && replenishment.Lines.Count == 0 && !shortages.Contains(replenishment))
             {
                 shortages.Add(replenishment);
             }
@@ -85,33 +85,44 @@ public class ProductionReplenishmentService(IInventoryService inventoryService, 
             return replenishment;
         }
 
-        List<ProductionRunProductModel> activeProducts = productionRun.ActiveProductionRunProducts;
-        ProductionRunProductModel? target = activeProducts.FirstOrDefault(x => productionRunProductId is not null && x.Id == productionRunProductId);
+        // With a run product, only what that product uses; without, what every active product uses.
+        List<ProductionRunProductModel> products = productionRun.ActiveProductionRunProducts
+            .Where(x => productionRunProductId is null || x.Id == productionRunProductId)
+            .ToList();
 
-        foreach (ProductionRunProductModel productionRunProduct in activeProducts)
+        foreach (ProductionRunProductModel productionRunProduct in products)
         {
             IEnumerable<Product?> materials = (productionRunProduct.BOM?.Lines ?? []).Select(x => x.Product)
                 .Concat((productionRunProduct.ProductPackaging?.ProductPackagingLines ?? []).Select(x => x.Product));
             foreach (Product material in materials.OfType<Product>().Where(x => x.ProductType?.Code == "packingmaterial"))
             {
-                Require(material, productionRunProduct == target, allowInsufficientTradeLotStock);
+                Require(material, allowInsufficientTradeLotStock);
             }
         }
 
-        List<ProductionRunSupplyModel> targetSupplies = target is null ? [] : productionRun.GetSuppliesForProduct(target);
-        foreach (ProductionRunSupplyModel productionRunSupply in productionRun.ProductionRunSupplies.Where(x => x.InfeedTypeCode == InfeedTypeCode.Stock))
+        // Raw eggs come from the active stock-fed supplies only; with a run product, from those on
+        // its lanes' zones.
+        List<ProductionRunSupplyModel> supplies = productionRunProductId is null
+            ? productionRun.ActiveProductionRunSupplies
+            : [.. products.SelectMany(productionRun.GetSuppliesForProduct).Where(x => x.IsActive)];
+        foreach (ProductionRunSupplyModel productionRunSupply in supplies.Where(x => x.InfeedTypeCode == InfeedTypeCode.Stock))
         {
             Product rawEggProduct = await FindRawEggProductAsync(productionRunSupply);
-            Require(rawEggProduct, targetSupplies.Contains(productionRunSupply), allowInsufficientUnsortedTradeLotStock)
+            Require(rawEggProduct, allowInsufficientUnsortedTradeLotStock)
                 .ProductionRunSupplyIds.Add(productionRunSupply.Id!.Value);
         }
 
-        if (activeProducts.Count > 0)
+        if (products.Count > 0)
         {
             foreach (EggGraderEquipmentConsumable consumable in (productionRun.EggGrader?.EggGraderEquipments ?? []).SelectMany(x => x.EggGraderEquipmentConsumables))
             {
-                Require(consumable.Product!, target is not null, allowInsufficientConsumableStock);
+                Require(consumable.Product!, allowInsufficientConsumableStock);
             }
+        }
+
+        if (productionRunProductId is not null)
+        {
+            return (replenishments, shortages);
         }
 
         foreach (IGrouping<Guid?, StockLevel> unneeded in originStockLevels
