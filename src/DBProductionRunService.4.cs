@@ -411,13 +411,13 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 
         await ConfirmBoxCoreAsync((Guid)productionRun.Id!, (Guid)productionBatch.Id!, gtin, productionRunProductBatch =>
         {
-            // Duplicate box codes are detected only among boxes already loaded for this product
-            // batch. A repeat within that batch throws instead of adding a second box.
+            // Box codes are looked up only among boxes already loaded for this product batch. A box
+            // already there (labelled earlier or confirmed before) is handed back, not added again.
             ProductionRunBoxModel? productionRunBoxModel = productionRunProductBatch.ProductionRunBoxes.FirstOrDefault(prb => prb.BoxCode == boxCode); // Should be unique in context
 
             if (productionRunBoxModel is not null)
             {
-                throw new Exception("Box already exists");
+                return Task.FromResult(productionRunBoxModel);
             }
 
             ProductionRunBox productionRunBox = new()

@@ -97,9 +97,9 @@ try
     run = (await runs.FindByIdAsync(runId, ProductionRunUtil.Includes))!;
     await runs.StartProductAsync(runId, run.ProductionRunProducts!.Single().Id!.Value);
     string labelled = await runs.ReportBoxLabeledSimulatedAsync(runId, batch.Id!.Value, packaging.GTIN!);
-    await runs.ConfirmBoxAsync(eggGrader.Id!.Value, batch.BatchCode, packaging.GTIN!, "AB000000001");
+    await runs.ConfirmBoxAsync(eggGrader.Id!.Value, batch.BatchCode, packaging.GTIN!, labelled);
     string confirmed = await runs.ConfirmBoxManualAsync(runId, batch.Id!.Value, packaging.GTIN!);
-    Console.WriteLine($"Box labelled: {labelled}; boxes confirmed: AB000000001, {confirmed}");
+    Console.WriteLine($"Box labelled: {labelled}; boxes confirmed: {labelled}, {confirmed}");
 
     run = (await runs.FindByIdAsync(runId, ProductionRunUtil.Includes))!;
     await runs.ConfirmSupplyBatchAsync(runId, batch.Id!.Value, run.ProductionRunSupplies!.Single().ProductionRunSupplyBatches!.Single().Id!.Value, 2, 3);

@@ -29,6 +29,24 @@ public class BoxTests
     }
 
     [Fact]
+    public async Task ConfirmBoxAsync_ConfirmsALabelledBoxWithoutReportingItAgain()
+    {
+        await using Plant plant = await Plant.CreateAsync();
+        var (runId, batchId, productId) = await plant.ActiveRunAsync();
+        await plant.Runs.StartProductAsync(runId, productId);
+        string batchCode = (await plant.LoadAsync(runId)).ProductionBatches!.Single().BatchCode;
+        await plant.Runs.ReportBoxLabeledAsync(plant.EggGrader.Id!.Value, batchCode, Plant.Gtin, "LB000000001");
+
+        await plant.Runs.ConfirmBoxAsync(plant.EggGrader.Id!.Value, batchCode, Plant.Gtin, "LB000000001");
+
+        ProductionRunProduct product = (await plant.LoadAsync(runId)).ProductionRunProducts!.Single();
+        Assert.Equal(1, product.ReportedQuantity);
+        Assert.Equal(1, product.Quantity);
+        Assert.NotNull(product.ProductionRunProductBatches!.Single().ProductionRunBoxes!.Single().ConfirmedAt);
+        Assert.Equal(1, (await plant.Get<IDocumentService>().FindByProductionBatchIdAsync(batchId, DocumentUtil.DocumentLPIncludes))!.QuantityProduced);
+    }
+
+    [Fact]
     public async Task PreprintBoxesAsync_StoresConsecutiveManualCodesAndRefusesAnUnknownGtin()
     {
         await using Plant plant = await Plant.CreateAsync();
@@ -65,7 +83,7 @@ public class BoxTests
         Assert.Equal(8, await plant.StockAsync(plant.RawEgg, plant.Origin));
         Assert.Equal(10, await plant.StockAsync(plant.Finished, plant.Destination));
 
-        await Assert.ThrowsAnyAsync<Exception>(() => plant.Runs.ConfirmBoxAsync(plant.EggGrader.Id!.Value, batchCode, Plant.Gtin, "AB000000001"));
+        Assert.Equal(runId, await plant.Runs.ConfirmBoxAsync(plant.EggGrader.Id!.Value, batchCode, Plant.Gtin, "AB000000001"));
         Assert.Equal("MN000000001", await plant.Runs.ConfirmBoxManualAsync(runId, batchId, Plant.Gtin));
         Assert.Equal("SM000000001", await plant.Runs.ConfirmBoxSimulatedAsync(runId, batchId, Plant.Gtin));
 
