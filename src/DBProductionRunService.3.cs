@@ -366,7 +366,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                 }
 
                 // The supplies considered are all active ones with a single concurrent batch,
-                // otherwise only Received supplies in the same scope.
+                // otherwise only Received supplies in the same scope, other than the one activated.
                 List<ProductionRunSupplyModel> productionRunSupplies = new();
                 if (productionRunModel.MaxConcurrentBatches == 1)
                 {
@@ -375,7 +375,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                 else
                 {
                     productionRunSupplies = productionRunModel.SuppliesInScope(scopeGroups)
-                         .Where(p => p.ProductionRunSupplyStatus.Code == "received")
+                         .Where(p => p.ProductionRunSupplyStatus.Code == "received" && p != productionRunModelProductionRunSupply)
                          .ToList();
                 }
 

@@ -94,6 +94,25 @@ public class SupplyTests
     }
 
     [Fact]
+    public async Task ActivateSupplyAsync_KeepsOneActiveSupplyPerPartitionEachOnItsOwnBatch()
+    {
+        await using Plant plant = await Plant.CreateAsync(partitions: 2);
+        Guid runId = await plant.CreateRunAsync();
+        await plant.Runs.AddSupplyAsync(runId, await plant.NewSupplyAsync());
+        await plant.Runs.AddSupplyAsync(runId, await plant.NewSupplyAsync(producer: plant.Producer2, system: plant.FreeRange, zoneId: plant.ZoneB));
+        foreach (ProductionRunSupply supply in (await plant.LoadAsync(runId)).ProductionRunSupplies!)
+        {
+            await plant.Runs.ActivateSupplyAsync(runId, supply.Id!.Value);
+        }
+
+        ProductionRun run = await plant.LoadAsync(runId);
+        Assert.Equal(2, run.ProductionBatches!.Count);
+        Assert.Equal(2, run.ProductionRunSupplies!.Count);
+        Assert.All(run.ProductionRunSupplies!, x => Assert.Equal("active", x.ProductionRunSupplyStatus!.Code));
+        Assert.Equal(run.ProductionBatches!.Select(x => x.Id).Order(), run.ProductionRunSupplies!.Select(x => x.ProductionRunSupplyBatches!.Single().ProductionBatchId).Order());
+    }
+
+    [Fact]
     public async Task ActivateSupplyAsync_ReplacesTheBatchForAnotherOriginOnlyOnceItsGoodsAreConfirmed()
     {
         await using Plant plant = await Plant.CreateAsync();
