@@ -50,7 +50,7 @@ public class BatchTests
     }
 
     [Fact]
-    public async Task ConfirmSupplyBatchAsync_BooksDirtyAndCrackedLots()
+    public async Task ConfirmSupplyBatchAsync_BooksDirtyAndCrackedLotsOfEachBatchOfTheDay()
     {
         await using Plant plant = await Plant.CreateAsync();
         var (runId, batchId, _) = await plant.ActiveRunAsync();
@@ -63,11 +63,24 @@ public class BatchTests
         ProductionRunSupplyBatch supplyBatch = (await plant.LoadAsync(runId)).ProductionRunSupplies!.Single().ProductionRunSupplyBatches!.Single();
         Assert.True(supplyBatch.IsConfirmed);
         Assert.Equal((3m, 2m), (supplyBatch.CrackedQuantity, supplyBatch.DirtyQuantity));
+        Assert.Equal(new Dictionary<string, decimal> { [$"{batchCode}-I"] = 2, [$"{batchCode}-D"] = 3 }, await ByproductsAsync(plant, batchId));
+
+        await plant.Runs.ConfirmBatchByproductsAsync(runId, batchId);
+        await plant.Runs.AddSupplyAsync(runId, await plant.NewSupplyAsync(producer: plant.Producer2));
+        await plant.Runs.ActivateSupplyAsync(runId, (await plant.LoadAsync(runId)).ProductionRunSupplies!.Single(x => x.EggProducerSiteId == plant.Producer2.Id).Id!.Value);
+        run = await plant.LoadAsync(runId);
+        ProductionBatch second = run.ProductionBatches!.Single(x => x.Id != batchId);
+        await plant.Runs.ConfirmSupplyBatchAsync(runId, second.Id!.Value, run.ProductionRunSupplies!.Single().ProductionRunSupplyBatches!.Single().Id!.Value, 1, 1);
+
+        Assert.Equal(new Dictionary<string, decimal> { [$"{second.BatchCode}-I"] = 1, [$"{second.BatchCode}-D"] = 1 }, await ByproductsAsync(plant, second.Id!.Value));
+    }
+
+    private static async Task<Dictionary<string, decimal>> ByproductsAsync(Plant plant, Guid batchId)
+    {
         Document document = (await plant.Get<IDocumentService>().FindByProductionBatchIdAsync(batchId, DocumentUtil.DocumentLPIncludes))!;
-        Dictionary<string, decimal> byproducts = document.DocumentLines!
+        return document.DocumentLines!
             .Where(x => x.DocumentLineType == DocumentLineType.Result)
             .ToDictionary(x => x.DocumentLineAllocations!.Single().Lot!.Code, x => x.Quantity);
-        Assert.Equal(new Dictionary<string, decimal> { [$"{batchCode}-I"] = 2, [$"{batchCode}-D"] = 3 }, byproducts);
     }
 
     [Fact]

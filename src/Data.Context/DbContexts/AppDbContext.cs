@@ -71,9 +71,9 @@ public class AppDbContext : DbContext
         modelBuilder.Entity<DocumentLineAllocation>().HasOne(x => x.Lot).WithMany().HasForeignKey(x => x.LotId);
         modelBuilder.Entity<DocumentLineAllocation>().HasOne(x => x.OutputLot).WithMany().HasForeignKey(x => x.OutputLotId);
 
-        // At most one lot per lot type, product, packing centre and production date.
+        // At most one lot per lot type, product, packing centre, production date and sequence number.
         modelBuilder.Entity<Lot>()
-            .HasIndex(x => new { x.LotTypeId, x.ProductId, x.PackingCenterLocationId, x.ProductionDate })
+            .HasIndex(x => new { x.LotTypeId, x.ProductId, x.PackingCenterLocationId, x.ProductionDate, x.SequenceNumber })
             .IsUnique();
         modelBuilder.Entity<SequenceCounter>().HasIndex(x => x.Date).IsUnique();
 
