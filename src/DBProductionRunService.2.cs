@@ -305,8 +305,8 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 			var product = productPackagingLine.Product;
 			if (product.ProductType.Code != "packingmaterial") continue;
 
-			// The planned line quantity is packaging quantity times planned quantity, while each
-			// call below books 1.
+			// The planned line quantity is packaging quantity times planned quantity, and each
+			// call below books the packaging quantity.
 			var allocationQuantity = productPackagingLine.Quantity * productionBatchDocument.QuantityPlanned;
 
 			var componentLine = DocumentUtil.GetOrCreateComponentLine(productionBatchDocument, product, allocationQuantity);
@@ -323,9 +323,8 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
 
 			var allocation = GetOrCreateComponentAllocation(componentLine, product, productionBatchDocument, currentProductionBatch, productionLocation, originHandlingUnit, lot, productionLot);
 
-			// One packaging item is booked per finished unit, whatever the packaging line quantity
-			// is.
-			allocation.Quantity += 1;
+			// The packaging line quantity is booked per finished unit.
+			allocation.Quantity += productPackagingLine.Quantity;
 
 			componentLine.RecalculateQuantity();
 		}

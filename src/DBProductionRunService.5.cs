@@ -31,8 +31,10 @@ namespace Shared.DB.Services {
 
           ProductionRunSupplyBatchModel productionRunSupplyBatch = productionBatchModel.ProductionRunSupplyBatches?.FirstOrDefault(prsb => prsb.Id == productionRunSupplyBatchId) ?? throw new ProductionRunNotFoundException("ProductionRunSupplyBatch not found.");
 
-          // Confirming again overwrites the stored quantities, but the allocations below add the
-          // new quantities on top of the earlier ones.
+          // Confirming again overwrites the stored quantities, so the allocations below add only
+          // the change from the earlier confirmation.
+          decimal dirtyChange = dirtyQuantity - (productionRunSupplyBatch.IsConfirmed ? productionRunSupplyBatch.DirtyQuantity : 0);
+          decimal crackedChange = crackedQuantity - (productionRunSupplyBatch.IsConfirmed ? productionRunSupplyBatch.CrackedQuantity : 0);
           productionRunSupplyBatch.IsConfirmed = true;
           productionRunSupplyBatch.CrackedQuantity = crackedQuantity;
           productionRunSupplyBatch.DirtyQuantity = dirtyQuantity;
@@ -47,19 +49,19 @@ namespace Shared.DB.Services {
 
           Product crackedProduct = await _productService.FindRawEggProductWithDefectAsync(productionBatchModel.EggProductionSystem!.Id!.Value, EggDefect.CrackedId, ProductUtil.MinimalIncludes) ?? throw new Exception("Não foi possivel identificar o produto de Ovos Fissurados");
 
-          Lot? dirtyLot = await AllocateByproduct(dirtyProduct, productionBatchDocumentModel, productionBatchModel, productionLocation, dirtyQuantity);
+          Lot? dirtyLot = await AllocateByproduct(dirtyProduct, productionBatchDocumentModel, productionBatchModel, productionLocation, dirtyChange);
           // The lot returned by AllocateByproduct is reloaded with its product's egg-size
           // mappings, because AllocateByproductEggInputsAsync reads the first mapped egg size and
           // skips the input allocation when none is loaded.
           dirtyLot = await _lotService.FindByIdAsync(dirtyLot.Id!.Value, ["TradeLot", "Product", "Product.ProductEggSizeMappings", "Product.ProductEggSizeMappings.EggSize"]) ?? throw new Exception("dirtyLot is null");
-          Lot? crackedLot = await AllocateByproduct(crackedProduct, productionBatchDocumentModel, productionBatchModel,breakageLossLocation, crackedQuantity);
+          Lot? crackedLot = await AllocateByproduct(crackedProduct, productionBatchDocumentModel, productionBatchModel,breakageLossLocation, crackedChange);
           crackedLot = await _lotService.FindByIdAsync(crackedLot.Id!.Value, ["TradeLot", "Product", "Product.ProductEggSizeMappings", "Product.ProductEggSizeMappings.EggSize"]) ?? throw new Exception("crackedLot is null");
 
           // Dirty and cracked inputs are allocated separately, each tied to its own output lot and
           // location, so every allocation carries its own quantity and nothing is summed across
           // the two defects.
-          await AllocateByproductEggInputsAsync(productionRunModel, productionBatchDocumentModel, productionBatchModel, productionRunSupplyBatch.ProductionRunSupply!, baseUnitUom, productionLocation, dirtyQuantity, dirtyLot);
-          await AllocateByproductEggInputsAsync(productionRunModel, productionBatchDocumentModel, productionBatchModel, productionRunSupplyBatch.ProductionRunSupply!, baseUnitUom, breakageLossLocation, crackedQuantity, crackedLot);
+          await AllocateByproductEggInputsAsync(productionRunModel, productionBatchDocumentModel, productionBatchModel, productionRunSupplyBatch.ProductionRunSupply!, baseUnitUom, productionLocation, dirtyChange, dirtyLot);
+          await AllocateByproductEggInputsAsync(productionRunModel, productionBatchDocumentModel, productionBatchModel, productionRunSupplyBatch.ProductionRunSupply!, baseUnitUom, breakageLossLocation, crackedChange, crackedLot);
 
           // The run is saved before the document so the confirmed supply batch state persists
           // under the same transaction as the new document lines.
@@ -411,8 +413,8 @@ namespace Shared.DB.Services {
         eggInputLine.DocumentLineAllocations.Add(eggInputAllocation);
       }
 
-      // The quantity is added, not assigned, so confirming the same supply batch again increases
-      // the input allocation.
+      // The quantity is added, not assigned: the caller hands in only the change from an earlier
+      // confirmation of the same supply batch.
       eggInputAllocation.Quantity += componentQuantity;
       eggInputLine.RecalculateQuantity();
 

@@ -219,7 +219,7 @@ namespace Shared.DB.Services
                     if (productionRunModel.EggGrader == null)
                         throw new EggGraderNotFoundException("EggGrader not found.");
 
-                    var currentProductionRunProduct = productionRunModel.ProductionRunProducts.FirstOrDefault(x => x.Id == updatedProductionRunProduct.Id) ?? throw new EggGraderNotFoundException("ProductionRunProduct not found.");
+                    var currentProductionRunProduct = productionRunModel.ProductionRunProducts.FirstOrDefault(x => x.Id == updatedProductionRunProduct.Id) ?? throw new ProductionRunProductNotFoundException("ProductionRunProduct not found.");
 
                     var newProductionRunProduct = new ProductionRunProductModel(updatedProductionRunProduct, productionRunModel);
 

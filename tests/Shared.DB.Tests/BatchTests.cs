@@ -75,6 +75,28 @@ public class BatchTests
         Assert.Equal(new Dictionary<string, decimal> { [$"{second.BatchCode}-I"] = 1, [$"{second.BatchCode}-D"] = 1 }, await ByproductsAsync(plant, second.Id!.Value));
     }
 
+    [Fact]
+    public async Task ConfirmSupplyBatchAsync_AgainReplacesTheEarlierByproductsAndEggInputs()
+    {
+        await using Plant plant = await Plant.CreateAsync();
+        var (runId, batchId, _) = await plant.ActiveRunAsync(replenish: false);
+        ProductionRunSupply accumulator = await plant.NewSupplyAsync("active", infeed: InfeedTypeCode.Accumulator);
+        accumulator.ProductionRunSupplyBatches!.Add(new ProductionRunSupplyBatch { ProductionBatchId = batchId });
+        await plant.Runs.AddSupplyAsync(runId, accumulator);
+        ProductionRun run = await plant.LoadAsync(runId);
+        Guid supplyBatchId = run.ProductionRunSupplies!.Single(x => x.InfeedTypeCode == InfeedTypeCode.Accumulator).ProductionRunSupplyBatches!.Single().Id!.Value;
+        string batchCode = run.ProductionBatches!.Single().BatchCode;
+
+        await plant.Runs.ConfirmSupplyBatchAsync(runId, batchId, supplyBatchId, 3, 2);
+        await plant.Runs.ConfirmSupplyBatchAsync(runId, batchId, supplyBatchId, 4, 1);
+
+        Assert.Equal(new Dictionary<string, decimal> { [$"{batchCode}-I"] = 1, [$"{batchCode}-D"] = 4 }, await ByproductsAsync(plant, batchId));
+        Document document = (await plant.Get<IDocumentService>().FindByProductionBatchIdAsync(batchId, DocumentUtil.DocumentLPIncludes))!;
+        Dictionary<string, decimal> eggInputs = document.DocumentLines!.Single(x => x.DocumentLineType == DocumentLineType.ComponentSupply && x.ProductId == plant.RawEgg.Id)
+            .DocumentLineAllocations!.GroupBy(x => x.OutputLot!.Code).ToDictionary(x => x.Key, x => x.Sum(a => a.Quantity));
+        Assert.Equal(new Dictionary<string, decimal> { [$"{batchCode}-I"] = 1, [$"{batchCode}-D"] = 4 }, eggInputs);
+    }
+
     private static async Task<Dictionary<string, decimal>> ByproductsAsync(Plant plant, Guid batchId)
     {
         Document document = (await plant.Get<IDocumentService>().FindByProductionBatchIdAsync(batchId, DocumentUtil.DocumentLPIncludes))!;

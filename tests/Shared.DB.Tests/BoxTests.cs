@@ -79,7 +79,7 @@ public class BoxTests
         Assert.Equal(60, Component(document, plant.RawEgg).Quantity);
         Assert.Equal(plant.RawEggLot.Id, Component(document, plant.RawEgg).DocumentLineAllocations!.Single().LotId);
         Assert.Equal(10, Component(document, plant.Carton).Quantity);
-        Assert.Equal(1, Component(document, plant.BoxMaterial).Quantity);
+        Assert.Equal(2, Component(document, plant.BoxMaterial).Quantity);
         Assert.Equal(8, await plant.StockAsync(plant.RawEgg, plant.Origin));
         Assert.Equal(10, await plant.StockAsync(plant.Finished, plant.Destination));
 

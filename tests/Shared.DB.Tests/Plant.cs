@@ -89,7 +89,7 @@ public sealed class Plant : IAsyncDisposable
         Finished = Make("OVOS-M6", finishedType.Id!.Value, pack.Id!.Value);
         Finished.ProductEggSizeMappings.Add(new ProductEggSizeMapping { Id = Guid.NewGuid(), EggSizeId = sizeM.Id });
         Packaging = new ProductPackaging { Id = Guid.NewGuid(), ProductId = Finished.Id, GTIN = Gtin, Quantity = 10, UOMId = box.Id };
-        Packaging.ProductPackagingLines.Add(new ProductPackagingLine { Id = Guid.NewGuid(), ProductId = BoxMaterial.Id, Quantity = 1 });
+        Packaging.ProductPackagingLines.Add(new ProductPackagingLine { Id = Guid.NewGuid(), ProductId = BoxMaterial.Id, Quantity = 2 });
         Bom = new BOM { Id = Guid.NewGuid(), ProductId = Finished.Id, FreshEggQuantity = 6 };
         Bom.Lines.Add(new BOMLine { Id = Guid.NewGuid(), ProductId = Carton.Id, ProductQuantity = 1 });
         Product freeRangeEgg = Make("OVO-1", ProductType.RawEggId, tray.Id!.Value, FreeRange, EggGrade.AId);
