@@ -359,8 +359,8 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                     {
                         foreach (var myProductionRunProduct in currentProductionBatch.ProductionRunProducts)
                         {
-                            var newproductionRunProductBatch = new ProductionRunProductBatch { ProductionBatchId = nextProductionBatch.Id };
-                            myProductionRunProduct.ProductionRunProductBatches.Add(new ProductionRunProductBatchModel(newproductionRunProductBatch, myProductionRunProduct));
+                            var newProductionRunProductBatch = new ProductionRunProductBatch { ProductionBatchId = nextProductionBatch.Id };
+                            myProductionRunProduct.ProductionRunProductBatches.Add(new ProductionRunProductBatchModel(newProductionRunProductBatch, myProductionRunProduct));
                         }
                     }
                 }

@@ -181,9 +181,9 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                     // Supplies with no lay date are ignored by Min. The check below is skipped
                     // when either the lot's date or this minimum is null. For example, supplies
                     // laid on day 3 and day 5 give day 3, so a lot laid on day 2 is rejected.
-                    DateTime? minimumMinimumLayDate = relevantSupplies.Min(s => s.LayDate);
+                    DateTime? minimumLayDate = relevantSupplies.Min(s => s.LayDate);
 
-                    if (lot.LayDate is not null && minimumMinimumLayDate is not null && lot.LayDate < minimumMinimumLayDate)
+                    if (lot.LayDate is not null && minimumLayDate is not null && lot.LayDate < minimumLayDate)
                     {
                         throw new Exception("A data de postura não pode ser anterior à data de postura definida para esta produção");
                     }

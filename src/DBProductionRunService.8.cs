@@ -291,10 +291,10 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
             await _productionRunProductBatchRepository.UpdateAsync(productionRunProductBatch);
         }
 
-        await SyncProductionRunBoxesÃsync(productionRunProductBatch, productionRunBoxes);
+        await SyncProductionRunBoxesAsync(productionRunProductBatch, productionRunBoxes);
     }
 
-    private async Task SyncProductionRunBoxesÃsync(ProductionRunProductBatch productionRunProductBatch, List<ProductionRunBox> productionRunBoxes)
+    private async Task SyncProductionRunBoxesAsync(ProductionRunProductBatch productionRunProductBatch, List<ProductionRunBox> productionRunBoxes)
     {
         var productionRunBoxesInDb = await _productionRunBoxRepository.GetByAsync<Guid?>(x => x.ProductionRunProductBatchId, productionRunProductBatch.Id.Value);
 

@@ -106,23 +106,23 @@ namespace Shared.DB.Services
 
                     // Copied to a list so the loop does not enumerate the live sequence while
                     // products are being started.
-                    var productionRunProductStates = productionRunModel.ActiveProductionRunProducts.ToList();
+                    var productionRunProducts = productionRunModel.ActiveProductionRunProducts.ToList();
 
                     // All or nothing: the first product that cannot start throws. When this method
                     // owns the transaction, products already started are rolled back.
-                    foreach (var productionRunProductState in productionRunProductStates)
+                    foreach (var productionRunProduct in productionRunProducts)
                     {
-                        if (productionRunProductState == null)
+                        if (productionRunProduct == null)
                             throw new Exception("Produto não encontrado");
 
-                        if (!productionRunProductState.CanStart)
+                        if (!productionRunProduct.CanStart)
                         {
-                            Console.WriteLine(productionRunProductState.Product?.Name + " - State: " + productionRunProductState.ProductionState?.Code);
+                            Console.WriteLine(productionRunProduct.Product?.Name + " - State: " + productionRunProduct.ProductionState?.Code);
 
                             throw new Exception("Não é possível iniciar este produto");
                         }
 
-                        await StartProductionCoreAsync(productionRunProductState, productionStates);
+                        await StartProductionCoreAsync(productionRunProduct, productionStates);
                     }
 
                     // A single save after every product has been started.
