@@ -443,8 +443,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
         {
             // The next code comes from the repository's manual sequence. The check below still
             // rejects it if the same code is already on this product batch.
-            string nextCode = await _productionRunBoxRepository.GetNextManualBoxCodeAsync();
-            string boxCode = nextCode;
+            string boxCode = await _productionRunBoxRepository.GetNextManualBoxCodeAsync();
 
             ProductionRunBoxModel? existingProductionRunBox = productionRunProductBatch.ProductionRunBoxes.FirstOrDefault(prb => prb.BoxCode == boxCode);
 
@@ -472,8 +471,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
         {
             // Simulated codes come from their own repository sequence. Unlike manual boxes, they
             // are not flagged IsManual.
-            string nextCode = await _productionRunBoxRepository.GetNextSimulatedBoxCodeAsync();
-            string boxCode = nextCode;
+            string boxCode = await _productionRunBoxRepository.GetNextSimulatedBoxCodeAsync();
 
             ProductionRunBoxModel? existingProductionRunBox = productionRunProductBatch.ProductionRunBoxes.FirstOrDefault(prb => prb.BoxCode == boxCode);
 

@@ -249,8 +249,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
             using var transaction = await _dbContext.Database.BeginTransactionAsync();
             try
             {
-                var entity = await FindByIdAsync(productionRunId, ProductionRunUtil.Includes);
-                var productionRun = entity ??
+                var productionRun = await FindByIdAsync(productionRunId, ProductionRunUtil.Includes) ??
                        throw new ProductionRunNotFoundException("ProductionRun not found.");
 
                 var productionRunModel = new ProductionRunModel(productionRun);
@@ -308,8 +307,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
             using var transaction = _dbContext.Database.CurrentTransaction is not null ? null : await _dbContext.Database.BeginTransactionAsync();
             try
             {
-                var entity = await FindByIdAsync(productionRunId, ProductionRunUtil.Includes);
-                var productionRun = entity ??
+                var productionRun = await FindByIdAsync(productionRunId, ProductionRunUtil.Includes) ??
                        throw new ProductionRunNotFoundException("ProductionRun not found.");
 
                 var productionRunModel = new ProductionRunModel(productionRun);

@@ -334,7 +334,7 @@ public partial class DBProductionRunService(
 
         if (productionRunProduct.BOM != null)
         {
-            eggCountToBox = (decimal)productionRunProduct.BOM.FreshEggQuantity;
+            eggCountToBox = productionRunProduct.BOM.FreshEggQuantity;
         }
 
         return (eggCountToBox, packagingQuantity);
