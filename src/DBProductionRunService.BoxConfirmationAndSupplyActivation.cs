@@ -72,7 +72,7 @@ public partial class DBProductionRunService : DBBaseEntityService<ProductionRun>
                     {
                         Code = productionBatch.TradeLotCode,
                         ProductionDate = document.Date,
-                        EggProducerTypeCode = 0,
+                        EggProducerTypeCode = EggProducerTypeCode.Biologico,
                     };
                     var tradeLotId = await _tradeLotService.SaveAsync(tradeLot);
                     // Re-read after saving so the lot below refers to the stored entity.
